@@ -41,8 +41,12 @@ public sealed class Api
     private readonly CookieContainer cookies = new CookieContainer();
     private readonly HttpClient http;
 
-    /// <summary>Realtime asks for its channel signature from another thread than the Controller's.</summary>
-    private readonly object saving = new object();
+    /// <summary>
+    /// Realtime asks for its channel signature from another thread than the Controller's, and a new
+    /// Api on the same file may answer while an old one still does: the store's temporary file
+    /// takes one writer at a time.
+    /// </summary>
+    private static readonly object Saving = new object();
 
     public Api(string baseAddress, CookieStore store)
     {
@@ -106,7 +110,7 @@ public sealed class Api
         }
 
         // Saved after every answer, so a renewed or cleared session cookie is never lost.
-        lock (saving)
+        lock (Saving)
         {
             store.Save(cookies);
         }

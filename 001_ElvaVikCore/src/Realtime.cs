@@ -33,8 +33,7 @@ public sealed class Realtime : IDisposable
         var secure = Json.Str(config, "scheme") != "http";
         var port = Json.Int(config, "port") ?? (secure ? 443 : 80);
         address = new Uri($"{(secure ? "wss" : "ws")}://{Json.Str(config, "host")}:{port}/app/{Json.Str(config, "key")}?protocol=7&client=elvavik");
-        // The epoch moves when the establishment's access changes, so an old subscription cannot
-        // keep hearing a venue it lost.
+        // With an epoch the channel is that of the establishment's current generation.
         channel = "private-account." + account + (epoch != null ? "." + epoch : "");
     }
 
@@ -177,6 +176,10 @@ public sealed class Realtime : IDisposable
             if (!stopping.IsCancellationRequested) callback();
         }
 
+        if (stopping.IsCancellationRequested)
+        {
+            return;
+        }
         if (context != null)
         {
             context.Post(_ => Run(), null);
