@@ -71,6 +71,38 @@ public static class Strings
         ["toast.server"] = "Le serveur a rencontré une erreur. Réessayez.",
         ["toast.turned_off"] = "{count} écran(s) éteint(s)",
         ["toast.undo"] = "Annuler",
+
+        ["slideshow.none"] = "Aucun écran en ligne",
+        ["slideshow.on"] = "Éteindre les écrans ({count})",
+        ["slideshow.all_off"] = "Rallumer le diaporama",
+        ["slideshow.games"] = "Reprendre le diaporama ({count} en jeu)",
+        ["slideshow.loyalty"] = "Reprendre le diaporama ({count} en fidélité)",
+        ["slideshow.some_off"] = "Reprendre le diaporama ({count} éteint(s))",
+
+        ["override.none"] = "Aucun écran joignable",
+        ["override.idle"] = "Aucune diffusion forcée",
+        ["override.active"] = "Diffusion forcée sur {count} écran(s) jusqu'à {until}",
+
+        ["ui.all_screens"] = "Tous les écrans",
+        ["ui.custom"] = "Autre durée (minutes)",
+        ["ui.deliver"] = "Remettre",
+        ["ui.expired"] = "Votre session a expiré : reconnectez-vous.",
+        ["ui.gift"] = "{name} demande : {gift}",
+        ["ui.gift_title"] = "Demande de cadeau",
+        ["ui.live"] = "● En direct",
+        ["ui.minutes"] = "{count} min",
+        ["ui.minutes_invalid"] = "Durée invalide : de 1 à 1440 minutes.",
+        ["ui.pending"] = "{count} demande(s) en attente",
+        ["ui.points"] = "{count} point(s)",
+        ["ui.polling"] = "○ Actualisation périodique",
+        ["ui.presentation"] = "Présentation de {name} à l'écran",
+        ["ui.random_game"] = "Jeu au hasard",
+        ["ui.read_only_tag"] = "(lecture seule)",
+        ["ui.refuse"] = "Refuser",
+        ["ui.request"] = "{gift} · {name} · {code}",
+        ["ui.tonight"] = "Jusqu'à ce soir",
+        ["ui.visit_qr"] = "QR affiché · {seconds} s",
+        ["ui.visit_not_scanned"] = "QR expiré, non scanné",
     };
 
     /// <summary>The text of a key, each {name} replaced by the argument of that name.</summary>

@@ -86,7 +86,10 @@ public class StringsTests
             .Select(m => m.Groups[1].Value)
             .Concat(new[] { "offline", "unpaired", "unpaid", "blocked", "display", "off" }.Select(m => "mode." + m))
             .Concat(new[] { "delivered", "refused", "expired", "cancelled", "unknown" }.Select(s => "gifts.code_status_" + s))
-            .Concat(new[] { "offline", "unpaired", "unpaid", "blocked", "visit_waiting", "unknown" }.Select(r => "reasons." + r));
+            .Concat(new[] { "offline", "unpaired", "unpaid", "blocked", "visit_waiting", "unknown" }.Select(r => "reasons." + r))
+            .Concat(new[] { "none", "on", "all_off", "games", "loyalty", "some_off" }.Select(k => "slideshow." + k))
+            .Concat(new[] { "none", "idle", "active" }.Select(k => "override." + k))
+            .Concat(new[] { "qr", "not_scanned" }.Select(p => "ui.visit_" + p));
         Assert.DoesNotContain(keys.Distinct(), k => Strings.T(k) == k);
     }
 }
