@@ -59,7 +59,8 @@ public class JobTests
         Assert.Equal("Quiz musical", Json.Str(Json.Obj(c.Sessions[v.ScreenId("Bar")], "game"), "name"));
         await c.StopGamesAsync();
         Assert.Equal("Jeu arrêté sur 2 écran(s)", v.Ui.Last);
-        Assert.Empty(c.Sessions);
+        // The launch's own events may still be on their way; the stop's follow them.
+        await Venue.Until(() => c.Sessions.Count == 0);
         Assert.Equal(0, v.InState(s => s.GameSessions.Count));
     });
 
@@ -81,7 +82,7 @@ public class JobTests
         await c.ToggleSlideshowAsync();
         Assert.Equal("Diaporama relancé sur 2 écran(s)", v.Ui.Last);
         Assert.Equal(0, v.InState(s => s.GameSessions.Count + s.Screens.Count(x => Json.Bool(Json.Obj(x, "device_info"), "display_off"))));
-        Assert.Equal("on", c.SlideshowPlan().SubKey);
+        await Venue.Until(() => c.SlideshowPlan().SubKey == "on");
     });
 
     [Fact]
@@ -177,7 +178,7 @@ public class JobTests
         Assert.Equal(2, c.ForcedTargets().Count);
         await c.StopOverridesAsync();
         Assert.Equal("Diffusion forcée arrêtée sur 2 écran(s)", v.Ui.Last);
-        Assert.Equal("idle", c.OverridePlan().SubKey);
+        await Venue.Until(() => c.OverridePlan().SubKey == "idle");
         Assert.All(v.InState(s => s.Screens.ToList()), s => Assert.Null(s["override"]));
     });
 
