@@ -14,11 +14,12 @@ public static class Backend
 
     public static void Main(string[] args) => Create(args).Run();
 
-    public static WebApplication Create(string[] args)
+    /// <summary>A restart may keep the state, as the real backend keeps its database.</summary>
+    public static WebApplication Create(string[] args, State? state = null)
     {
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var state = new State();
+        state ??= new State();
         builder.Services.AddSingleton(state);
         var app = builder.Build();
         app.UseWebSockets();

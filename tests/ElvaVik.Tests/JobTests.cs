@@ -226,13 +226,21 @@ public class JobTests
     }, establishment: 1);
 
     [Fact]
-    public void NoServerGivesTheNetworkToast() => Venue.Run(async v =>
+    public void NoServerGivesTheNetworkToastAndTheLiveLinkComesBack() => Venue.Run(async v =>
     {
-        await Venue.Until(() => v.Controller.RealtimeConnected);
+        var c = v.Controller;
+        await Venue.Until(() => c.RealtimeConnected);
+        var state = v.State;
         await v.App.StopAsync();
-        await Venue.Until(() => !v.Controller.RealtimeConnected);
-        await v.Controller.LoadMediaAsync();
+        await Venue.Until(() => !c.RealtimeConnected);
+        await c.LoadMediaAsync();
         Assert.Equal("Serveur injoignable. Vérifiez la connexion.", v.Ui.Last);
+
+        await using var back = Stub.Backend.Create(["--urls", v.Address.Replace("/api/", "")], state);
+        await back.StartAsync();
+        await Venue.Until(() => c.RealtimeConnected);
+        await c.LoadMediaAsync();
+        Assert.Equal(2, c.Media!.Count);
     });
 
     [Fact]
