@@ -178,15 +178,11 @@ public static class Backend
                 ? Results.NoContent()
                 : Error(404, "Présentation inconnue.")));
 
-        api.MapGet("/loyalty/requests", (string? status) => Locked(() =>
+        api.MapGet("/loyalty/requests", (string? status) => Locked(() => Ok(new JsonObject
         {
-            var answer = new JsonObject
-            {
-                ["data"] = new JsonArray(state.Requests.Where(r => status == null || Json.Str(r, "status") == status).Select(r => (JsonNode)r.DeepClone()).ToArray()),
-                ["meta"] = new JsonObject { ["pending"] = state.Requests.Count(r => Json.Str(r, "status") == "pending") },
-            };
-            return Ok(answer);
-        }));
+            ["data"] = new JsonArray(state.Requests.Where(r => status == null || Json.Str(r, "status") == status).Select(r => (JsonNode)r.DeepClone()).ToArray()),
+            ["meta"] = new JsonObject { ["pending"] = state.Requests.Count(r => Json.Str(r, "status") == "pending") },
+        })));
         api.MapGet("/loyalty/requests/code/{code}", (string code) => Locked(() =>
             state.Requests.FirstOrDefault(r => Json.Str(r, "code") == code) is JsonObject request
                 ? Ok(new JsonObject { ["data"] = request.DeepClone() })
