@@ -9,7 +9,7 @@ namespace ElvaVik.Tests;
 public class JsonTests
 {
     [Fact]
-    public void ReadersToleranceMissingAndOddValues()
+    public void ReadersTolerateMissingAndOddValues()
     {
         var node = JsonNode.Parse("""{"n":42,"b":true,"s":"17","f":3.9,"h":"3.5","o":{},"a":[1,{"x":1},null,{}]}""");
         Assert.Equal("42", node.Str("n"));
