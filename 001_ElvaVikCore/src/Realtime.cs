@@ -176,10 +176,6 @@ public sealed class Realtime : IDisposable
             if (!stopping.IsCancellationRequested) callback();
         }
 
-        if (stopping.IsCancellationRequested)
-        {
-            return;
-        }
         if (context != null)
         {
             context.Post(_ => Run(), null);
