@@ -48,6 +48,8 @@ public sealed class Api
     /// </summary>
     private static readonly object Saving = new object();
 
+    private bool forgotten;
+
     public Api(string baseAddress, CookieStore store)
     {
         this.baseAddress = new Uri(baseAddress);
@@ -63,6 +65,19 @@ public sealed class Api
     /// reads go on.
     /// </summary>
     public bool ReadOnly { get; set; }
+
+    /// <summary>
+    /// At sign-out or expiry: answers still on their way no longer write the session back, and the
+    /// saved one is deleted.
+    /// </summary>
+    public void Forget()
+    {
+        lock (Saving)
+        {
+            forgotten = true;
+            store.Delete();
+        }
+    }
 
     public Task<JsonNode> GetAsync(string path) => SendJsonAsync(HttpMethod.Get, path, null);
 
@@ -109,10 +124,11 @@ public sealed class Api
             throw new ApiException(0, Strings.T("toast.network"));
         }
 
-        // Saved after every answer, so a renewed or cleared session cookie is never lost.
+        // Saved after every answer, so a renewed or cleared session cookie is never lost, until a
+        // sign-out lets this Api go.
         lock (Saving)
         {
-            store.Save(cookies);
+            if (!forgotten) store.Save(cookies);
         }
 
         if (response.IsSuccessStatusCode)

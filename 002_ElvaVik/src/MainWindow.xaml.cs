@@ -166,14 +166,14 @@ public partial class MainWindow : Window, IWidgetUi
             _ = ConnectAsync();
             return;
         }
-        cookies.Delete();
+        api?.Forget();
         ShowSignIn(Strings.T("ui.expired"));
     }
 
     private void SignOut_Click(object sender, RoutedEventArgs e)
     {
         Stop();
-        cookies.Delete();
+        api?.Forget();
         ShowSignIn("");
     }
 

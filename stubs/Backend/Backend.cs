@@ -2,15 +2,13 @@
 // the stub/ routes that do what a customer's phone or a screen would.
 using System.Text.Json.Nodes;
 using ElvaVik.Core;
+using QRCoder;
 
 namespace ElvaVik.Stub;
 
 public static class Backend
 {
     private const string Cookie = "elvavik_session";
-
-    /// <summary>A blank 8×8 PNG stands in for a visit's QR code.</summary>
-    private static readonly byte[] BlankPng = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAAAAADhZOFXAAAADklEQVR42mP4DwUMlDEA98A/wa9cD80AAAAASUVORK5CYII=");
 
     public static void Main(string[] args) => Create(args).Run();
 
@@ -90,7 +88,8 @@ public static class Backend
         api.MapPost("/game-sessions", (JsonObject body) => Locked(() =>
         {
             var slug = Json.Str(body, "game");
-            var game = state.Games.FirstOrDefault(g => slug == null || Json.Str(g, "slug") == slug);
+            // No game asked: one picked at random for the whole launch.
+            var game = slug == null ? state.Games[Random.Shared.Next(state.Games.Count)] : state.Games.FirstOrDefault(g => Json.Str(g, "slug") == slug);
             if (game == null) return Error(422, "Jeu inconnu.", "unknown_game");
             return Ok(StartEach(state, body, true, (screen, id) =>
             {
@@ -103,9 +102,10 @@ public static class Backend
         }));
         api.MapDelete("/game-sessions", () => Locked(() =>
             Ok(new JsonObject { ["stopped"] = new JsonArray(state.GameSessions.Keys.ToList().Select(state.EndGame).ToArray()) })));
-        api.MapDelete("/screens/{ulid}/game", (string ulid) => Locked(() => state.EndGame(ulid) is JsonObject stopped
-            ? Ok(new JsonObject { ["stopped"] = new JsonArray(stopped) })
-            : Error(404, "Aucun jeu sur cet écran.")));
+        // A screen whose game another remote already stopped has nothing to stop: the core reads a 404
+        // here as the establishment being gone.
+        api.MapDelete("/screens/{ulid}/game", (string ulid) => Locked(() =>
+            Ok(new JsonObject { ["stopped"] = state.EndGame(ulid) is JsonObject stopped ? new JsonArray(stopped) : new JsonArray() })));
 
         api.MapPost("/screens/{ulid}/commands", (string ulid, JsonObject body) => Locked(() =>
         {
@@ -137,8 +137,11 @@ public static class Backend
             state.Current[ulid] = id;
             return Ok(new JsonObject { ["data"] = visit.DeepClone() });
         }));
-        api.MapGet("/loyalty/visits/{ulid}/qr.png", (string ulid) => Locked(() =>
-            state.Visits.ContainsKey(ulid) ? Results.Bytes(BlankPng, "image/png") : Error(404, "Visite inconnue.")));
+        // The customer's phone scans the visit's link, the stand-in's own scan route on this host.
+        api.MapGet("/loyalty/visits/{ulid}/qr.png", (string ulid, HttpRequest request) => Locked(() =>
+            state.Visits.ContainsKey(ulid)
+                ? Results.Bytes(PngByteQRCodeHelper.GetQRCode($"{request.Scheme}://{request.Host}/api/stub/visits/{ulid}/scan", QRCodeGenerator.ECCLevel.M, 8), "image/png")
+                : Error(404, "Visite inconnue.")));
         api.MapDelete("/screens/{ulid}/loyalty/visits/current", (string ulid) => Locked(() =>
         {
             if (!state.Current.TryGetValue(ulid, out var id)) return Error(404, "Aucune visite en cours.");
@@ -150,6 +153,13 @@ public static class Backend
             foreach (var visit in state.Current.Values.Select(id => state.Visits[id]).ToList())
             {
                 if (Model.ParseTime(Json.Str(visit, "qr_expires_at")) <= DateTime.UtcNow) state.EndVisit(visit, "not_scanned");
+            }
+            // The core has already let go of an opened visit, so only the event tells it the page expired.
+            foreach (var visit in state.Last.Values.Select(id => state.Visits[id]).Where(v => Json.Str(v, "status") == "opened").ToList())
+            {
+                if (Model.ParseTime(Json.Str(visit, "page_expires_at")) > DateTime.UtcNow) continue;
+                state.EndVisit(visit, "expired");
+                state.VisitStatus(visit);
             }
             return Data(state.Screens.Select(s => Json.Str(s, "ulid")!).Select(id => new JsonObject
             {
@@ -233,7 +243,7 @@ public static class Backend
             if (Json.Str(visit, "status") != "waiting") return Error(409, "Ce QR n'attend plus.");
             state.EndVisit(visit, "opened");
             visit["page_expires_at"] = State.Time(TimeSpan.FromMinutes(5));
-            state.Broadcast("loyalty.visit", new JsonObject { ["screen"] = visit["screen"]!.DeepClone(), ["visit"] = ulid, ["status"] = "opened" });
+            state.VisitStatus(visit);
             return Ok(new JsonObject { ["data"] = visit.DeepClone() });
         }));
         stub.MapPost("/visits/{ulid}/credit", (string ulid, JsonObject body) => Locked(() =>

@@ -110,6 +110,11 @@ public sealed class State
         Last[screen] = Json.Str(visit, "ulid")!;
     }
 
+    public void VisitStatus(JsonObject visit) => Broadcast("loyalty.visit", new JsonObject
+    {
+        ["screen"] = visit["screen"]!.DeepClone(), ["visit"] = visit["ulid"]!.DeepClone(), ["status"] = visit["status"]!.DeepClone(),
+    });
+
     public void ScreenStatus(JsonObject screen) => Broadcast("screen.status", new JsonObject
     {
         ["screen"] = screen["ulid"]!.DeepClone(), ["online"] = screen["online"]!.DeepClone(),

@@ -32,6 +32,9 @@ public class JobTests
     public void PollingReloadsWhatChanged() => Venue.Run(async v =>
     {
         await Venue.Until(() => v.Controller.RealtimeConnected);
+        // The connect's own reloads may still be out: a change made before their answers would show at once.
+        await v.Controller.RefreshAllAsync();
+        await v.Controller.LoadRequestsAsync();
         v.InState(s => s.Screens[0]["name"] = "Zinc");
         v.InState(s =>
         {
@@ -56,12 +59,22 @@ public class JobTests
         await c.LaunchGameAsync();
         Assert.Equal("Jeu lancé sur 2 écran(s)\nSalle : hors ligne\nEntrée : abonnement impayé", v.Ui.Last);
         Assert.Equal(2, c.RunningGames().Count);
-        Assert.Equal("Quiz musical", Json.Str(Json.Obj(c.Sessions[v.ScreenId("Bar")], "game"), "name"));
+        // A random game is one game for the whole launch.
+        Assert.Equal(Json.Str(c.Sessions[v.ScreenId("Terrasse")], "game"), Json.Str(c.Sessions[v.ScreenId("Bar")], "game"));
         await c.StopGamesAsync();
         Assert.Equal("Jeu arrêté sur 2 écran(s)", v.Ui.Last);
         // The launch's own events may still be on their way; the stop's follow them.
         await Venue.Until(() => c.Sessions.Count == 0);
         Assert.Equal(0, v.InState(s => s.GameSessions.Count));
+
+        // Another remote stopped Bar's game before this one's stop arrives.
+        c.Select(v.ScreenId("Bar"));
+        await c.LaunchGameAsync();
+        await Venue.Until(() => c.Sessions.Count == 1);
+        v.InState(s => s.EndGame(v.ScreenId("Bar")));
+        await c.StopGamesAsync();
+        Assert.Equal("Jeu arrêté sur 1 écran(s)", v.Ui.Last);
+        Assert.Empty(v.Ui.LoggedOuts);
     });
 
     [Fact]
@@ -101,6 +114,8 @@ public class JobTests
         Assert.Equal("qr", c.VisitPhase(visit).Phase);
         await Venue.Until(() => c.QrImage(visit) != null);
         Assert.Equal("PNG"u8.ToArray(), c.QrImage(visit)![1..4]);
+        // A real QR code of the visit's link, not the 8×8 blank that stood in for one.
+        Assert.True(c.QrImage(visit)!.Length > 200);
         await c.CancelVisitAsync();
         Assert.Equal("Visite annulée.", v.Ui.Last);
         Assert.Null(c.WaitingVisit());
@@ -131,6 +146,15 @@ public class JobTests
         undo.Run();
         await Venue.Until(() => v.Ui.Last == "Crédit annulé.");
         Assert.Equal(0, v.InState(s => s.Balances["Léa"]));
+
+        // A customer who opens the page and lets it expire, found by the next poll of the visits.
+        await c.StartVisitAsync("5");
+        visit = Json.Str(c.WaitingVisit(), "ulid");
+        await v.Stub($"visits/{visit}/scan");
+        await Venue.Until(() => v.Ui.Last == "Le client a scanné le QR.");
+        v.InState(s => s.Visits[visit!]["page_expires_at"] = DateTime.UtcNow.AddSeconds(-1).ToString("O"));
+        await c.LoadVisitsAsync();
+        await Venue.Until(() => v.Ui.Last == "Le client n'a pas terminé à temps.");
     });
 
     [Fact]
@@ -251,5 +275,17 @@ public class JobTests
         var stranger = await Assert.ThrowsAsync<ApiException>(() =>
             new Api(v.Address, new CookieStore(Path.Combine(v.Folder, "other.json"))).GetAsync("me"));
         Assert.True(stranger.Unauthenticated);
+
+        // The window signs out while an answer is on its way: held back by the stand-in's lock.
+        Task late;
+        lock (v.State.Gate)
+        {
+            late = v.Api.GetAsync("me");
+            v.Controller.Dispose();
+            v.Api.Forget();
+        }
+        await late;
+        var after = await Assert.ThrowsAsync<ApiException>(() => new Api(v.Address, v.Cookies).GetAsync("me"));
+        Assert.True(after.Unauthenticated);
     });
 }
