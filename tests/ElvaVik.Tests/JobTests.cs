@@ -31,10 +31,7 @@ public class JobTests
     [Fact]
     public void PollingReloadsWhatChanged() => Venue.Run(async v =>
     {
-        await Venue.Until(() => v.Controller.RealtimeConnected);
-        // The connect's own reloads may still be out: a change made before their answers would show at once.
-        await v.Controller.RefreshAllAsync();
-        await v.Controller.LoadRequestsAsync();
+        await v.SettledAsync();
         v.InState(s => s.Screens[0]["name"] = "Zinc");
         v.InState(s =>
         {
@@ -126,7 +123,7 @@ public class JobTests
     public void VisitOutcomeIsToastedAndTheCreditCanBeUndone() => Venue.Run(async v =>
     {
         var c = v.Controller;
-        await Venue.Until(() => c.RealtimeConnected);
+        await v.SettledAsync();
         await c.StartVisitAsync("12,99");
         var visit = Json.Str(c.WaitingVisit(), "ulid");
         await v.Stub($"visits/{visit}/scan");

@@ -59,6 +59,18 @@ public sealed class Venue : IAsyncDisposable
         lock (State.Gate) return read(State);
     }
 
+    /// <summary>
+    /// Live, and the reloads that the connect started have answered: a pass still out would skip a
+    /// screen that an event marked, or bring a change back before the test asks for it.
+    /// </summary>
+    public async Task SettledAsync()
+    {
+        await Until(() => Controller.RealtimeConnected);
+        await Controller.RefreshAllAsync();
+        await Controller.LoadVisitsAsync();
+        await Controller.LoadRequestsAsync();
+    }
+
     public static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
