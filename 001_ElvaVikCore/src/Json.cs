@@ -45,9 +45,10 @@ public static class Json
     {
         if (node is not JsonObject o || o[key] is not JsonValue v) return null;
         if (v.TryGetValue<int>(out var i)) return i;
-        if (v.TryGetValue<long>(out var l)) return (int)l;
+        // A number beyond the 32-bit range, such as a millisecond timestamp, yields null.
+        if (v.TryGetValue<long>(out var l)) return l is >= int.MinValue and <= int.MaxValue ? (int)l : null;
         // A fractional number is truncated toward zero, so 3.9 yields 3.
-        if (v.TryGetValue<double>(out var d)) return (int)d;
+        if (v.TryGetValue<double>(out var d)) return d is > int.MinValue - 1.0 and < int.MaxValue + 1.0 ? (int)d : null;
         // Numeric strings such as "17" are accepted as well. Anything else, including "3.5",
         // yields null.
         if (v.TryGetValue<string>(out var s) && int.TryParse(s, out var p)) return p;

@@ -263,7 +263,7 @@ public static partial class Model
         // then some off. Count gives how many screens caused that reason.
         if (offs == list.Count)
         {
-            return new SlideshowPlan(false, actions, "all_off", 0);
+            return new SlideshowPlan(false, actions, "all_off", offs);
         }
 
         if (games > 0)

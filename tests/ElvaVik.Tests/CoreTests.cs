@@ -11,13 +11,15 @@ public class JsonTests
     [Fact]
     public void ReadersTolerateMissingAndOddValues()
     {
-        var node = JsonNode.Parse("""{"n":42,"b":true,"s":"17","f":3.9,"h":"3.5","o":{},"a":[1,{"x":1},null,{}]}""");
+        var node = JsonNode.Parse("""{"n":42,"b":true,"s":"17","f":3.9,"h":"3.5","ms":1765700000000,"e":3e9,"o":{},"a":[1,{"x":1},null,{}]}""");
         Assert.Equal("42", node.Str("n"));
         Assert.Equal("true", node.Str("b"));
         Assert.Null(node.Str("missing"));
         Assert.Equal(17, node.Int("s"));
         Assert.Equal(3, node.Int("f"));
         Assert.Null(node.Int("h"));
+        Assert.Null(node.Int("ms"));
+        Assert.Null(node.Int("e"));
         Assert.Null(node.BoolOrNull("s"));
         Assert.False(node.Bool("missing"));
         Assert.True(node.Bool("b"));

@@ -83,7 +83,7 @@ public class JobTests
         await c.ToggleSlideshowAsync();
         Assert.Equal("2 écran(s) éteint(s)", v.Ui.Last);
         Assert.Equal(2, v.InState(s => s.Screens.Count(x => Json.Bool(Json.Obj(x, "device_info"), "display_off"))));
-        Assert.Equal(("all_off", 0), (c.SlideshowPlan().SubKey, c.SlideshowPlan().Count));
+        Assert.Equal(("all_off", 2), (c.SlideshowPlan().SubKey, c.SlideshowPlan().Count));
 
         c.Select(v.ScreenId("Bar"));
         await c.LaunchGameAsync();

@@ -104,7 +104,7 @@ public class ModelTests
         Assert.All(on.Actions, a => Assert.True(a.DisplayOff && !a.DisplayOn));
 
         var allOff = Model.PlanSlideshow([T("a", "off", off: true), T("b", "off", off: true)]);
-        Assert.Equal(("all_off", 0, false), (allOff.SubKey, allOff.Count, allOff.On));
+        Assert.Equal(("all_off", 2, false), (allOff.SubKey, allOff.Count, allOff.On));
         Assert.All(allOff.Actions, a => Assert.True(a.DisplayOn && !a.DisplayOff));
 
         var mixed = Model.PlanSlideshow([T("a", "game", session: true), T("b", "loyalty", visit: true), T("c", "off", off: true), T("d", "slideshow")]);
