@@ -205,9 +205,11 @@ public static class Installer
         catch (Exception) { } // COM absent : les notifications restent à désactiver à la main
 
         // Retire enfin le dossier d'installation, après la fermeture du processus courant
+        // cmd waits for this process to end rather than a fixed delay: the exe stays locked for as
+        // long as the closing message box is left open.
         if (Directory.Exists(InstallRoot))
             Process.Start(new ProcessStartInfo("cmd.exe",
-                $"/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"{InstallRoot}\"")
+                $"/c powershell -NoProfile -Command Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue & rmdir /s /q \"{InstallRoot}\"")
             { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
     }
 
