@@ -5,11 +5,11 @@ namespace ElvaVik.Core;
 
 public sealed class Controller : IDisposable
 {
-    private Api bx;
+    private Api api;
 
-    private WidgetSettings bz;
+    private WidgetSettings settings;
 
-    private IWidgetUi ca;
+    private IWidgetUi ui;
 
     public JsonObject? Me { get; private set; }
     public List<JsonObject> Screens { get; private set; } = new List<JsonObject>();
@@ -34,7 +34,7 @@ public sealed class Controller : IDisposable
 
     public bool Owner => Json.Str(Json.Obj(Me, "user"), "role") == "owner";
 
-    public string? Selection => bz.Screen;
+    public string? Selection => settings.Screen;
 
     public const int TickSeconds = 5;
 
@@ -97,19 +97,19 @@ public sealed class Controller : IDisposable
 
     public Controller(Api api, WidgetSettings settings, IWidgetUi ui, Func<DateTime>? clock = null)
     {
-        bx = api;
-        bz = settings;
-        ca = ui;
+        this.api = api;
+        this.settings = settings;
+        this.ui = ui;
         now = clock ?? (() => DateTime.UtcNow);
     }
 
     public async Task StartAsync(JsonObject me)
     {
         Me = me;
-        bx.ReadOnly = ReadOnly;
+        api.ReadOnly = ReadOnly;
         if (Json.Bool(me, "selection_required"))
         {
-            ca.Changed();
+            ui.Changed();
             return;
         }
         await RefreshAllAsync(first: true);
@@ -117,7 +117,7 @@ public sealed class Controller : IDisposable
         string? account = Json.Str(Json.Obj(me, "account"), "ulid");
         if (config != null && Json.Str(config, "key") != null && Json.Str(config, "host") != null && account != null)
         {
-            realtime = new Realtime(bx, config, account, OnEvent, OnRealtime, Json.Str(Json.Obj(me, "active_establishment"), "realtime_epoch"));
+            realtime = new Realtime(api, config, account, OnEvent, OnRealtime, Json.Str(Json.Obj(me, "active_establishment"), "realtime_epoch"));
             realtime.Start();
         }
     }
@@ -162,7 +162,7 @@ public sealed class Controller : IDisposable
             }
             if (!stopped)
             {
-                ca.Changed();
+                ui.Changed();
             }
         }
         finally
@@ -187,7 +187,7 @@ public sealed class Controller : IDisposable
                 Guard(LoadRequestsAsync());
             }
         }
-        ca.Changed();
+        ui.Changed();
     }
 
     /// <summary>
@@ -205,14 +205,14 @@ public sealed class Controller : IDisposable
         if (error.Status == 404 || error.Code == "establishment_read_only" || error.Code == "establishment_selection_required")
         {
             stopped = true;
-            ca.LoggedOut("selection_lost");
+            ui.LoggedOut("selection_lost");
             return true;
         }
         if (error.Unauthenticated || error.Status == 419 || error.Code == "account_closed" || error.Code == "tenant_required")
         {
             if (!stopped)
             {
-                ca.LoggedOut("expired");
+                ui.LoggedOut("expired");
             }
             stopped = true;
         }
@@ -241,7 +241,7 @@ public sealed class Controller : IDisposable
             {
                 message = error.Message;
             }
-            ca.Toast(message, null, 5);
+            ui.Toast(message, null, 5);
         }
         return true;
     }
@@ -305,7 +305,7 @@ public sealed class Controller : IDisposable
         Dictionary<(string, string), int> before = new Dictionary<(string, string), int>(versions);
         try
         {
-            JsonNode json = await bx.GetAsync("screens");
+            JsonNode json = await api.GetAsync("screens");
             if (stopped)
             {
                 return;
@@ -318,7 +318,7 @@ public sealed class Controller : IDisposable
             FixSelection();
             if (GamesEnabled)
             {
-                JsonNode sessions = await bx.GetAsync("game-sessions?active=1");
+                JsonNode sessions = await api.GetAsync("game-sessions?active=1");
                 if (stopped)
                 {
                     return;
@@ -345,7 +345,7 @@ public sealed class Controller : IDisposable
                 }
                 if (first)
                 {
-                    Games = Json.Objects(Json.Arr(await bx.GetAsync("games"), "data")).ToList();
+                    Games = Json.Objects(Json.Arr(await api.GetAsync("games"), "data")).ToList();
                 }
             }
             // The programs counter only grows on ticks and is only read here, so the program list
@@ -354,7 +354,7 @@ public sealed class Controller : IDisposable
             if (first || elapsed["programs"] >= 300)
             {
                 elapsed["programs"] = 0;
-                List<JsonObject> programs = Json.Objects(Json.Arr(await bx.GetAsync("programs"), "data")).ToList();
+                List<JsonObject> programs = Json.Objects(Json.Arr(await api.GetAsync("programs"), "data")).ToList();
                 foreach (JsonObject program in programs)
                 {
                     string? id = Json.Str(program, "ulid");
@@ -383,7 +383,7 @@ public sealed class Controller : IDisposable
         }
         if (!stopped)
         {
-            ca.Changed();
+            ui.Changed();
         }
     }
 
@@ -391,13 +391,13 @@ public sealed class Controller : IDisposable
     {
         try
         {
-            Media = Json.Objects(Json.Arr(await bx.GetAsync("media?status=ready&per_page=100"), "data")).ToList();
+            Media = Json.Objects(Json.Arr(await api.GetAsync("media?status=ready&per_page=100"), "data")).ToList();
         }
         catch (ApiException err)
         {
             Report(err);
         }
-        ca.Changed();
+        ui.Changed();
     }
 
     /// <summary>
@@ -452,7 +452,7 @@ public sealed class Controller : IDisposable
 
             try
             {
-                json = await bx.GetAsync("loyalty/status");
+                json = await api.GetAsync("loyalty/status");
                 if (stopped)
                 {
                     break;
@@ -511,7 +511,7 @@ public sealed class Controller : IDisposable
                         ForgetVisit(id);
                     }
                 }
-                ca.Changed();
+                ui.Changed();
             }
             catch (ApiException err)
             {
@@ -551,7 +551,7 @@ public sealed class Controller : IDisposable
         QrImages[ulid] = null;
         try
         {
-            byte[] image = await bx.GetBytesAsync(path);
+            byte[] image = await api.GetBytesAsync(path);
             // The visit may have been credited or cancelled during the download. The bytes are
             // then dropped, leaving the null placeholder.
             if (stopped || !Visits.Values.Any((JsonObject v) => Json.Str(v, "ulid") == ulid))
@@ -559,7 +559,7 @@ public sealed class Controller : IDisposable
                 return;
             }
             QrImages[ulid] = image;
-            ca.Changed();
+            ui.Changed();
         }
         catch (ApiException)
         {
@@ -592,13 +592,13 @@ public sealed class Controller : IDisposable
             switch (status)
             {
                 case "opened":
-                    ca.Toast(Strings.T("toast.qr_opened"));
+                    ui.Toast(Strings.T("toast.qr_opened"));
                     break;
                 case "not_scanned":
-                    ca.Toast(Strings.T("toast.qr_not_scanned"), null, 8);
+                    ui.Toast(Strings.T("toast.qr_not_scanned"), null, 8);
                     break;
                 case "expired":
-                    ca.Toast(Strings.T("toast.qr_expired"));
+                    ui.Toast(Strings.T("toast.qr_expired"));
                     break;
             }
         }
@@ -613,17 +613,17 @@ public sealed class Controller : IDisposable
         string? key = Model.GiftCodeDigits(code);
         if (key == null)
         {
-            ca.Toast(Strings.T("gifts.code_invalid"));
+            ui.Toast(Strings.T("gifts.code_invalid"));
             return;
         }
         JsonObject? request;
         try
         {
-            request = Json.Obj(await bx.GetAsync("loyalty/requests/code/" + key), "data");
+            request = Json.Obj(await api.GetAsync("loyalty/requests/code/" + key), "data");
         }
         catch (ApiException error)
         {
-            ca.Toast(((error.Status == 404) ? Strings.T("gifts.code_unknown") : error.Message));
+            ui.Toast(((error.Status == 404) ? Strings.T("gifts.code_unknown") : error.Message));
             return;
         }
         if (request != null)
@@ -632,7 +632,7 @@ public sealed class Controller : IDisposable
             // status, falling back to "gifts.code_status_unknown" when it is missing.
             if (Json.Str(request, "status") != "pending")
             {
-                ca.Toast(Strings.T("gifts.code_status_" + (Json.Str(request, "status") ?? "unknown"), ("gift", Json.Str(Json.Obj(request, "reward"), "name") ?? "")));
+                ui.Toast(Strings.T("gifts.code_status_" + (Json.Str(request, "status") ?? "unknown"), ("gift", Json.Str(Json.Obj(request, "reward"), "name") ?? "")));
             }
             else
             {
@@ -666,7 +666,7 @@ public sealed class Controller : IDisposable
         List<JsonObject> requests;
         try
         {
-            json = await bx.GetAsync("loyalty/requests?status=pending");
+            json = await api.GetAsync("loyalty/requests?status=pending");
             if (stopped)
             {
                 return;
@@ -705,7 +705,7 @@ public sealed class Controller : IDisposable
             {
                 foreach (JsonObject item in requests.Where((JsonObject r) => !known.Contains(Json.Str(r, "ulid")!)))
                 {
-                    ca.Gift(item);
+                    ui.Gift(item);
                 }
             }
         }
@@ -713,7 +713,7 @@ public sealed class Controller : IDisposable
         {
             Report(err, quiet: true);
         }
-        ca.Changed();
+        ui.Changed();
     }
 
     public JsonObject? Screen(string ulid)
@@ -731,7 +731,7 @@ public sealed class Controller : IDisposable
         // live events stop.
         if (name == "establishment.access_changed")
         {
-            ca.LoggedOut("selection_lost");
+            ui.LoggedOut("selection_lost");
             Dispose();
             return;
         }
@@ -847,7 +847,7 @@ public sealed class Controller : IDisposable
                         Requests.Add(copy);
                         Pending++;
                         seenRequests?.Add(Json.Str(copy, "ulid")!);
-                        ca.Gift(copy);
+                        ui.Gift(copy);
                     }
                     break;
                 }
@@ -887,7 +887,7 @@ public sealed class Controller : IDisposable
                 Guard(RefreshAllAsync());
                 break;
         }
-        ca.Changed();
+        ui.Changed();
     }
 
     /// <summary>
@@ -910,7 +910,7 @@ public sealed class Controller : IDisposable
                 });
             }
         }
-        ca.Toast(text, action, (action == null) ? 6 : 12);
+        ui.Toast(text, action, (action == null) ? 6 : 12);
     }
 
     /// <summary>
@@ -922,21 +922,21 @@ public sealed class Controller : IDisposable
     {
         List<string> list = (from s in Screens
                              select Json.Str(s, "ulid")).ToList();
-        if (!(bz.Screen == "all") || list.Count <= 1)
+        if (!(settings.Screen == "all") || list.Count <= 1)
         {
-            if (bz.Screen == null || !list.Contains(bz.Screen))
+            if (settings.Screen == null || !list.Contains(settings.Screen))
             {
-                bz.Screen = list.FirstOrDefault();
-                bz.Save();
+                settings.Screen = list.FirstOrDefault();
+                settings.Save();
             }
         }
     }
 
     public void Select(string? value)
     {
-        bz.Screen = value;
-        bz.Save();
-        ca.Changed();
+        settings.Screen = value;
+        settings.Save();
+        ui.Changed();
     }
 
     /// <summary>
@@ -1044,7 +1044,7 @@ public sealed class Controller : IDisposable
             // parsing it back.
             if (targets.Count == 0 || string.IsNullOrEmpty(ulid) || !Model.OverrideMinutes(minutes.ToString(CultureInfo.InvariantCulture)).HasValue)
             {
-                ca.Toast(Strings.T("toast.nothing"));
+                ui.Toast(Strings.T("toast.nothing"));
             }
             else
             {
@@ -1061,7 +1061,7 @@ public sealed class Controller : IDisposable
                 }
                 body[kind] = (JsonNode)ulid;
                 body["minutes"] = (JsonNode)minutes;
-                JsonNode json = await bx.PostAsync("overrides", body);
+                JsonNode json = await api.PostAsync("overrides", body);
                 List<JsonObject> started = Json.Objects(Json.Arr(json, "started")).ToList();
                 foreach (JsonObject item in started)
                 {
@@ -1089,7 +1089,7 @@ public sealed class Controller : IDisposable
                     }
                     messages.Add(Strings.T("toast.game_skipped", ("screen", Json.Str(Screen(Json.Str(skip, "screen")!), "name") ?? "?"), ("reason", reason)));
                 }
-                ca.Toast((messages.Count > 0) ? string.Join("\n", messages) : Strings.T("toast.nothing"));
+                ui.Toast((messages.Count > 0) ? string.Join("\n", messages) : Strings.T("toast.nothing"));
             }
         });
     }
@@ -1105,14 +1105,14 @@ public sealed class Controller : IDisposable
                 {
                     try
                     {
-                        await bx.DeleteAsync("screens/" + Json.Str(screen, "ulid") + "/override");
+                        await api.DeleteAsync("screens/" + Json.Str(screen, "ulid") + "/override");
                     }
                     catch (ApiException error) when (error.Status == 404)
                     {
                     }
                     screen["override"] = null;
                 }
-                ca.Toast(Strings.T("toast.override_stopped", ("count", forced.Count)));
+                ui.Toast(Strings.T("toast.override_stopped", ("count", forced.Count)));
             }
         });
     }
@@ -1213,7 +1213,7 @@ public sealed class Controller : IDisposable
         if (!Busy)
         {
             Busy = true;
-            ca.Changed();
+            ui.Changed();
             try
             {
                 await work();
@@ -1225,7 +1225,7 @@ public sealed class Controller : IDisposable
             finally
             {
                 Busy = false;
-                ca.Changed();
+                ui.Changed();
             }
         }
     }
@@ -1237,7 +1237,7 @@ public sealed class Controller : IDisposable
             List<JsonObject> targets = OnlineTargets();
             if (targets.Count == 0)
             {
-                ca.Toast(Strings.T("toast.nothing"));
+                ui.Toast(Strings.T("toast.nothing"));
             }
             else
             {
@@ -1254,7 +1254,7 @@ public sealed class Controller : IDisposable
                 {
                     body["game"] = (JsonNode)slug;
                 }
-                JsonNode json = await bx.PostAsync("game-sessions", body);
+                JsonNode json = await api.PostAsync("game-sessions", body);
                 List<JsonObject> started = Json.Objects(Json.Arr(json, "started")).ToList();
                 foreach (JsonObject session in started)
                 {
@@ -1281,7 +1281,7 @@ public sealed class Controller : IDisposable
                     }
                     messages.Add(Strings.T("toast.game_skipped", ("screen", Json.Str(Screen(Json.Str(skip, "screen")!), "name") ?? "?"), ("reason", reason)));
                 }
-                ca.Toast((messages.Count > 0) ? string.Join("\n", messages) : Strings.T("toast.nothing"));
+                ui.Toast((messages.Count > 0) ? string.Join("\n", messages) : Strings.T("toast.nothing"));
             }
         });
     }
@@ -1292,7 +1292,7 @@ public sealed class Controller : IDisposable
         {
             if (Selection == "all")
             {
-                List<JsonObject> stoppedSessions = Json.Objects(Json.Arr(await bx.DeleteAsync("game-sessions"), "stopped")).ToList();
+                List<JsonObject> stoppedSessions = Json.Objects(Json.Arr(await api.DeleteAsync("game-sessions"), "stopped")).ToList();
                 foreach (JsonObject session in stoppedSessions)
                 {
                     string? screen = Json.Str(session, "screen");
@@ -1303,17 +1303,17 @@ public sealed class Controller : IDisposable
                     }
                 }
                 // Reports at least one stopped game even when the response lists none.
-                ca.Toast(Strings.T("toast.game_stopped", ("count", Math.Max(1, stoppedSessions.Count))));
+                ui.Toast(Strings.T("toast.game_stopped", ("count", Math.Max(1, stoppedSessions.Count))));
             }
             else
             {
                 string? ulid = Selection;
                 if (ulid != null)
                 {
-                    await bx.DeleteAsync("screens/" + ulid + "/game");
+                    await api.DeleteAsync("screens/" + ulid + "/game");
                     Mark("sessions", ulid);
                     Sessions.Remove(ulid);
-                    ca.Toast(Strings.T("toast.game_stopped", ("count", 1)));
+                    ui.Toast(Strings.T("toast.game_stopped", ("count", 1)));
                 }
             }
         });
@@ -1330,7 +1330,7 @@ public sealed class Controller : IDisposable
                 string screen = selection;
                 // The raw amount text is sent. The parsed cents are used only to check it, for the
                 // placeholder and for the toast.
-                JsonObject? visit = Json.Obj((await bx.PostAsync("screens/" + screen + "/loyalty/visits", new JsonObject { ["amount"] = amount })), "data");
+                JsonObject? visit = Json.Obj((await api.PostAsync("screens/" + screen + "/loyalty/visits", new JsonObject { ["amount"] = amount })), "data");
                 Mark("visits", screen);
                 Mark("sessions", screen);
                 // If the response has no data, a minimal placeholder with the amount keeps the
@@ -1342,7 +1342,7 @@ public sealed class Controller : IDisposable
                 {
                     LoadQrAsync(visit);
                 }
-                ca.Toast(Strings.T("toast.loyalty_started", ("amount", Model.FormatEuros(cents.Value))));
+                ui.Toast(Strings.T("toast.loyalty_started", ("amount", Model.FormatEuros(cents.Value))));
             }
         });
     }
@@ -1363,7 +1363,7 @@ public sealed class Controller : IDisposable
             if (!(Selection == "all") && Selection != null && CurrentPresentation() is JsonObject p && Json.Str(p, "ulid") is string id)
             {
                 string screen = Selection;
-                await bx.DeleteAsync("screens/" + screen + "/presentations/" + id);
+                await api.DeleteAsync("screens/" + screen + "/presentations/" + id);
                 // Removed only if the presentation was not replaced while the delete ran.
                 if (Json.Str(Presentations.GetValueOrDefault(screen), "ulid") == id)
                 {
@@ -1384,8 +1384,8 @@ public sealed class Controller : IDisposable
                 string screen = selection;
                 try
                 {
-                    await bx.DeleteAsync("screens/" + screen + "/loyalty/visits/current");
-                    ca.Toast(Strings.T("toast.loyalty_cancelled"));
+                    await api.DeleteAsync("screens/" + screen + "/loyalty/visits/current");
+                    ui.Toast(Strings.T("toast.loyalty_cancelled"));
                 }
                 catch (ApiException error) when (error.Status == 404)
                 {
@@ -1400,8 +1400,8 @@ public sealed class Controller : IDisposable
     {
         try
         {
-            await bx.PostAsync("loyalty/visits/" + visit + "/undo", null);
-            ca.Toast(Strings.T("toast.credit_undone"));
+            await api.PostAsync("loyalty/visits/" + visit + "/undo", null);
+            ui.Toast(Strings.T("toast.credit_undone"));
         }
         catch (ApiException err)
         {
@@ -1416,7 +1416,7 @@ public sealed class Controller : IDisposable
             Model.SlideshowPlan plan = SlideshowPlan();
             if (plan.Actions.Count == 0)
             {
-                ca.Toast(Strings.T("toast.nothing"));
+                ui.Toast(Strings.T("toast.nothing"));
             }
             else
             {
@@ -1426,7 +1426,7 @@ public sealed class Controller : IDisposable
                     {
                         // Each command is sent before the local state changes. A failure stops the
                         // remaining actions and leaves earlier ones applied.
-                        await bx.PostAsync("screens/" + action.Ulid + "/commands", new JsonObject
+                        await api.PostAsync("screens/" + action.Ulid + "/commands", new JsonObject
                         {
                             ["type"] = "display_off"
                         });
@@ -1436,7 +1436,7 @@ public sealed class Controller : IDisposable
                     {
                         if (action.StopGame)
                         {
-                            await bx.DeleteAsync("screens/" + action.Ulid + "/game");
+                            await api.DeleteAsync("screens/" + action.Ulid + "/game");
                             Mark("sessions", action.Ulid);
                             Sessions.Remove(action.Ulid);
                         }
@@ -1444,7 +1444,7 @@ public sealed class Controller : IDisposable
                         {
                             try
                             {
-                                await bx.DeleteAsync("screens/" + action.Ulid + "/loyalty/visits/current");
+                                await api.DeleteAsync("screens/" + action.Ulid + "/loyalty/visits/current");
                             }
                             catch (ApiException error) when (error.Status == 404)
                             {
@@ -1454,7 +1454,7 @@ public sealed class Controller : IDisposable
                         }
                         if (action.DisplayOn)
                         {
-                            await bx.PostAsync("screens/" + action.Ulid + "/commands", new JsonObject
+                            await api.PostAsync("screens/" + action.Ulid + "/commands", new JsonObject
                             {
                                 ["type"] = "display_on"
                             });
@@ -1462,7 +1462,7 @@ public sealed class Controller : IDisposable
                         }
                     }
                 }
-                ca.Toast(Strings.T(plan.On ? "toast.turned_off" : "toast.resumed", ("count", plan.Actions.Count)));
+                ui.Toast(Strings.T(plan.On ? "toast.turned_off" : "toast.resumed", ("count", plan.Actions.Count)));
             }
         });
     }
@@ -1473,7 +1473,7 @@ public sealed class Controller : IDisposable
         string gift = Json.Str(Json.Obj(request, "reward"), "name") ?? "";
         try
         {
-            await bx.PostAsync("loyalty/requests/" + ulid + "/" + action, null);
+            await api.PostAsync("loyalty/requests/" + ulid + "/" + action, null);
         }
         catch (ApiException error) when (error.Status == 409)
         {
@@ -1489,7 +1489,7 @@ public sealed class Controller : IDisposable
         int count = Requests.Count;
         Requests = Requests.Where((JsonObject r) => Json.Str(r, "ulid") != ulid).ToList();
         Pending = Math.Max(0, Pending - (count - Requests.Count));
-        ca.Toast(Strings.T((action == "deliver") ? "gifts.delivered" : "gifts.refused", ("gift", gift)));
-        ca.Changed();
+        ui.Toast(Strings.T((action == "deliver") ? "gifts.delivered" : "gifts.refused", ("gift", gift)));
+        ui.Changed();
     }
 }
