@@ -572,7 +572,7 @@ public sealed class Controller : IDisposable
     /// </summary>
     public byte[]? QrImage(JsonObject? visit)
     {
-        string? ulid = ((visit != null) ? Json.Str(visit, "ulid") : null);
+        string? ulid = Json.Str(visit, "ulid");
         if (ulid == null || !QrImages.TryGetValue(ulid, out var value))
         {
             return null;
@@ -623,7 +623,7 @@ public sealed class Controller : IDisposable
         }
         catch (ApiException error)
         {
-            ui.Toast(((error.Status == 404) ? Strings.T("gifts.code_unknown") : error.Message));
+            ui.Toast((error.Status == 404) ? Strings.T("gifts.code_unknown") : error.Message);
             return;
         }
         if (request != null)
@@ -681,7 +681,7 @@ public sealed class Controller : IDisposable
             // drops off and comes back is therefore not announced twice.
             HashSet<string>? known = seenRequests;
             HashSet<string> next = new HashSet<string>();
-            foreach (string? ulid in from JsonObject r in requests
+            foreach (string? ulid in from r in requests
                                      select Json.Str(r, "ulid"))
             {
                 next.Add(ulid!);
@@ -768,14 +768,13 @@ public sealed class Controller : IDisposable
                         bool? displayOff = Json.BoolOrNull(data, "display_off");
                         if (displayOff.HasValue)
                         {
-                            bool off = displayOff.Value;
                             // device_info may be absent or not an object, so a fresh object is
                             // created before setting display_off.
-                            if (!(screen["device_info"] is JsonObject))
+                            if (screen["device_info"] is not JsonObject)
                             {
                                 screen["device_info"] = new JsonObject();
                             }
-                            screen["device_info"]!["display_off"] = (JsonNode)off;
+                            screen["device_info"]!["display_off"] = displayOff.Value;
                         }
                     }
                     break;
@@ -922,7 +921,7 @@ public sealed class Controller : IDisposable
     {
         List<string> list = (from s in Screens
                              select Json.Str(s, "ulid")).ToList();
-        if (!(settings.Screen == "all") || list.Count <= 1)
+        if (settings.Screen != "all" || list.Count <= 1)
         {
             if (settings.Screen == null || !list.Contains(settings.Screen))
             {
@@ -1053,14 +1052,14 @@ public sealed class Controller : IDisposable
                 // pick the screens.
                 if (Selection != "all")
                 {
-                    body["screens"] = (JsonNode)new JsonArray(Json.Str(targets[0], "ulid"));
+                    body["screens"] = new JsonArray(Json.Str(targets[0], "ulid"));
                 }
                 else
                 {
-                    body["all"] = (JsonNode)true;
+                    body["all"] = true;
                 }
-                body[kind] = (JsonNode)ulid;
-                body["minutes"] = (JsonNode)minutes;
+                body[kind] = ulid;
+                body["minutes"] = minutes;
                 JsonNode json = await api.PostAsync("overrides", body);
                 List<JsonObject> started = Json.Objects(Json.Arr(json, "started")).ToList();
                 foreach (JsonObject item in started)
@@ -1160,8 +1159,7 @@ public sealed class Controller : IDisposable
                         int? amount = Json.Int(Visits.GetValueOrDefault(id), "amount_cents");
                         if (amount.HasValue)
                         {
-                            int cents = amount.GetValueOrDefault();
-                            return Strings.T("mode.loyalty", ("amount", Model.FormatEuros(cents)));
+                            return Strings.T("mode.loyalty", ("amount", Model.FormatEuros(amount.Value)));
                         }
                         return Strings.T("mode.loyalty_plain");
                     }
@@ -1174,7 +1172,7 @@ public sealed class Controller : IDisposable
                 case "slideshow":
                     {
                         string? program = Json.Str(Json.Obj(screen, "now_playing"), "program") ?? Json.Str(Json.Obj(screen, "default_program"), "ulid");
-                        string? programName = ((program != null) ? Programs.GetValueOrDefault(program) : null);
+                        string? programName = (program != null) ? Programs.GetValueOrDefault(program) : null;
                         if (programName == null)
                         {
                             programName = Json.Str(Json.Obj(screen, "default_program"), "name");
@@ -1244,15 +1242,15 @@ public sealed class Controller : IDisposable
                 JsonObject body = new JsonObject();
                 if (Selection != "all")
                 {
-                    body["screens"] = (JsonNode)new JsonArray(Json.Str(targets[0], "ulid"));
+                    body["screens"] = new JsonArray(Json.Str(targets[0], "ulid"));
                 }
                 else
                 {
-                    body["all"] = (JsonNode)true;
+                    body["all"] = true;
                 }
                 if (slug != null)
                 {
-                    body["game"] = (JsonNode)slug;
+                    body["game"] = slug;
                 }
                 JsonNode json = await api.PostAsync("game-sessions", body);
                 List<JsonObject> started = Json.Objects(Json.Arr(json, "started")).ToList();
@@ -1330,7 +1328,7 @@ public sealed class Controller : IDisposable
                 string screen = selection;
                 // The raw amount text is sent. The parsed cents are used only to check it, for the
                 // placeholder and for the toast.
-                JsonObject? visit = Json.Obj((await api.PostAsync("screens/" + screen + "/loyalty/visits", new JsonObject { ["amount"] = amount })), "data");
+                JsonObject? visit = Json.Obj(await api.PostAsync("screens/" + screen + "/loyalty/visits", new JsonObject { ["amount"] = amount }), "data");
                 Mark("visits", screen);
                 Mark("sessions", screen);
                 // If the response has no data, a minimal placeholder with the amount keeps the
@@ -1360,7 +1358,7 @@ public sealed class Controller : IDisposable
     {
         return Run(async delegate
         {
-            if (!(Selection == "all") && Selection != null && CurrentPresentation() is JsonObject p && Json.Str(p, "ulid") is string id)
+            if (Selection != "all" && Selection != null && CurrentPresentation() is JsonObject p && Json.Str(p, "ulid") is string id)
             {
                 string screen = Selection;
                 await api.DeleteAsync("screens/" + screen + "/presentations/" + id);
@@ -1379,7 +1377,7 @@ public sealed class Controller : IDisposable
         return Run(async delegate
         {
             string? selection = Selection;
-            if (!(selection == "all") && selection != null)
+            if (selection != "all" && selection != null)
             {
                 string screen = selection;
                 try
