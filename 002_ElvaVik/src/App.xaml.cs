@@ -58,10 +58,10 @@ public partial class App : Application
         Theme.Apply();
         Theme.Follow();
 
-        // The value after "--server" is taken; with no such flag, or nothing after it, send is
+        // The value after "--server" is taken; with no such flag, or nothing after it, server is
         // null.
-        var send = e.Args.SkipWhile(a => a != "--server").Skip(1).FirstOrDefault();
-        var window = new MainWindow(send, e.Args.Contains("--background"));
+        var server = e.Args.SkipWhile(a => a != "--server").Skip(1).FirstOrDefault();
+        var window = new MainWindow(server, e.Args.Contains("--background"));
 
         // D'autres instances arriveront plus tard : elles montrent ou ferment cette fenêtre
         SingleInstance.Listen(

@@ -137,7 +137,7 @@ public static class Installer
                 TryDelete(() => Directory.Delete(dir, true));
 
         // Matches leftover ElvaVik.exe.tmp files at the root as well as the exe itself.
-        foreach (var file in Directory.EnumerateFiles(InstallRoot, $"{Path.GetFileNameWithoutExtension(ExeName)}.exe*"))
+        foreach (var file in Directory.EnumerateFiles(InstallRoot, ExeName + "*"))
             TryDelete(() => File.Delete(file));
     }
 
