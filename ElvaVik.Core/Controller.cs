@@ -948,12 +948,12 @@ public sealed class Controller : IDisposable
         {
             return Screens.ToList();
         }
-        JsonObject? j = Screen(Selection!);
-        if (j == null)
+        JsonObject? screen = Screen(Selection!);
+        if (screen == null)
         {
             return new List<JsonObject>();
         }
-        return new List<JsonObject> { j };
+        return new List<JsonObject> { screen };
     }
 
     public bool DisplayOff(JsonObject screen)
